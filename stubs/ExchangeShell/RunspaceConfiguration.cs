@@ -36,7 +36,18 @@ namespace System.Management.Automation.Runspaces
         public void AddPSSnapIn(string name, out PSSnapInException warning)
         {
             warning = null;
-            throw new PSArgumentException(string.Format("The Windows PowerShell snap-in '{0}' is not installed on this machine.", name));
+            Type[] cmdletTypes = ExchangeShell.ExchangeManagementSnapIn.GetCmdletTypes(name);
+            if (cmdletTypes == null)
+            {
+                throw new PSArgumentException(string.Format("The Windows PowerShell snap-in '{0}' is not installed on this machine.", name));
+            }
+
+            foreach (Type cmdletType in cmdletTypes)
+            {
+                CmdletAttribute attribute = cmdletType.GetCustomAttribute<CmdletAttribute>();
+                this.initialSessionState.Commands.Add(
+                    new SessionStateCmdletEntry(attribute.VerbName + "-" + attribute.NounName, cmdletType, null));
+            }
         }
 
         /// <summary>
