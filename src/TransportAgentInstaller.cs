@@ -263,6 +263,8 @@ namespace Rensator.ORF.AgentInstaller
 
         public void SetTransportAgentPriority(string identity, int priority)
         {
+            CheckInitialized();
+
             string  command = string.Format(
                 "Set-TransportAgent -Identity {0} -Priority {1} -Confirm:$false",
                 QuoteArgument(identity),
