@@ -162,19 +162,19 @@ namespace Rensator.ORF.AgentInstaller
         {
             // The fallback snap-in is tried only when the first one raises PSArgumentException.
             // Any other exception from the first attempt propagates unchanged.
-            RunspaceConfiguration   runsapceConfiguration = RunspaceConfiguration.Create();
+            RunspaceConfiguration   runspaceConfiguration = RunspaceConfiguration.Create();
             PSSnapInException       psSnapInException = null;
             try
             {
                 // Try to add the management snap-in used in quite recent versions of Exchange.
-                runsapceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out psSnapInException);
+                runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out psSnapInException);
             }
             catch (System.Management.Automation.PSArgumentException)
             {
                 // Try to add the management snap-in used in quite older versions of Exchange.
                 try
                 {
-                    runsapceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out psSnapInException);
+                    runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out psSnapInException);
                 }
                 catch (Exception ex)
                 {
@@ -182,7 +182,7 @@ namespace Rensator.ORF.AgentInstaller
                 }
             }
 
-            runspace = RunspaceFactory.CreateRunspace(runsapceConfiguration);
+            runspace = RunspaceFactory.CreateRunspace(runspaceConfiguration);
             runspace.Open();
         }
 
