@@ -316,7 +316,7 @@ namespace Rensator.ORF.AgentInstaller
                     agentProperties.Identity = TypeSafeGetTransportAgentMember(transportAgentObjs[0], "Identity", identityTypeNames).ToString();
 
                     List<string> assemblyPathTypeNames = new List<string>();
-                    assemblyPathTypeNames.Add(agentProperties.Identity.GetType().ToString());
+                    assemblyPathTypeNames.Add(agentProperties.AssemblyPath.GetType().ToString());
                     assemblyPathTypeNames.Add("Microsoft.Exchange.Data.LocalLongFullPath");
                     agentProperties.AssemblyPath = TypeSafeGetTransportAgentMember(transportAgentObjs[0], "AssemblyPath", assemblyPathTypeNames).ToString();
 
