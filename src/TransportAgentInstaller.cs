@@ -166,12 +166,12 @@ namespace Rensator.ORF.AgentInstaller
             PSSnapInException       psSnapInException = null;
             try
             {
-                // Try to add the management snap-in used in quite recent versions of Exchange.
+                // Try to add the management snap-in of Exchange 2007.
                 runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out psSnapInException);
             }
             catch (System.Management.Automation.PSArgumentException)
             {
-                // Try to add the management snap-in used in quite older versions of Exchange.
+                // Try to add the management snap-in of Exchange 2010.
                 try
                 {
                     runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out psSnapInException);
