@@ -144,7 +144,8 @@ namespace Rensator.ORF.AgentInstaller
         //--------------------------------------------------------------------------------
 
         public void Initialize()
-        {            // Create the TransportAgentInstaller object
+        {
+            // Create the TransportAgentInstaller object
             installer = new TransportAgentInstaller();
             installer.Initialize();
         }

@@ -55,7 +55,7 @@ namespace Rensator.ORF.AgentInstaller
         /// <summary>
         /// Display the help page for the tool.
         /// </summary>
-        /// <param name="optionalErrorMessage">Optional error messate to be included at the beginning of the help page.</param>
+        /// <param name="optionalErrorMessage">Optional error message to be included at the beginning of the help page.</param>
         private void DisplayHelp(string optionalErrorMessage)
         {
             // Output the error message and then the help page.
